@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace BrickWizard
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace BrickWizard
+{
+    public partial class TipDialog : Window
+    {
+        public TipDialog()
+        {
+            InitializeComponent();
+        }
+    }
+}
