@@ -20,8 +20,10 @@ namespace BrickWizardBridge
         // Spelled exactly as the window's region menu headers, which it matches them against.
         public List<String> Regions { get; internal set; } = new List<String> { "Europe" };
 
+        // Not verified, as an application-data folder that doesn't exist yet would give an empty path.
         private static String FilePath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrickWizard", "Preferences.xml");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+            "BrickWizard", "Preferences.xml");
 
         internal static Preferences Load()
         {
