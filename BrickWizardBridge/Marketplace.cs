@@ -8,8 +8,6 @@ namespace BrickWizardBridge
 {
     internal class Listing
     {
-        internal Lot Lot { get; set; }
-
         internal UInt32 StoreId { get; set; }
 
         internal String StoreName { get; set; }
@@ -30,7 +28,7 @@ namespace BrickWizardBridge
         /// <summary>
         /// The environment variable that holds the marketplace's address.
         /// </summary>
-        internal const String AddressVariable = "BRICKWIZARD_MARKETPLACE";
+        private const String AddressVariable = "BRICKWIZARD_MARKETPLACE";
 
         // The marketplace's stand-in listens here unless told otherwise.
         private const String DefaultAddress = "http://127.0.0.1:5080";
@@ -52,7 +50,6 @@ namespace BrickWizardBridge
             var response = client.GetStringAsync(address.TrimEnd('/') + "/listings?" + query).GetAwaiter().GetResult();
             return XDocument.Parse(response).Root.Elements("LISTING").Select(listing => new Listing
             {
-                Lot = lot,
                 StoreId = (UInt32)listing.Attribute("STOREID"),
                 StoreName = (String)listing.Attribute("STORENAME"),
                 StoreUrl = (String)listing.Attribute("STOREURL"),
