@@ -10,7 +10,6 @@ using BrickWizardBridge;
 using Microsoft.Win32;
 using System.Windows.Navigation;
 using BrickWizard.Properties;
-using Action = System.Action;
 
 namespace BrickWizard
 {
@@ -37,11 +36,11 @@ namespace BrickWizard
         {
             // Errors may be reported from the background search task, so UI work is marshalled
             // onto the dispatcher thread before touching controls.
-            Dispatcher.Invoke((Action)(() =>
+            Dispatcher.Invoke(() =>
             {
                 SetupControlsForConfiguringCombinationFinder();
                 MessageBox.Show(error);
-            }));
+            });
         }
 
         public MainWindow()
